@@ -19,7 +19,6 @@ internal static class Program
         if (!first) return; // already running in the tray
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        Application.SetHighDpiMode(HighDpiMode.SystemAware);
         Application.Run(new TrayContext());
     }
 }
