@@ -159,6 +159,7 @@ public sealed class SettingsForm : Form
 
     private void LoadPrinters()
     {
+        var chosen = _cboPrinter.SelectedItem;
         _cboPrinter.Items.Clear();
         // Index 0 is the placeholder for the Windows default printer. PrinterValue stores it as
         // "".
@@ -169,7 +170,9 @@ public sealed class SettingsForm : Form
                 _cboPrinter.Items.Add(p);
         }
         catch { /* ignore */ }
-        // After Clear nothing is selected, so a refresh lands on the placeholder.
+        // A refresh keeps the chosen printer while it is still installed; else the placeholder is
+        // selected.
+        if (chosen is not null) _cboPrinter.SelectedItem = chosen;
         if (_cboPrinter.SelectedIndex < 0) _cboPrinter.SelectedIndex = 0;
     }
 
@@ -223,7 +226,7 @@ public sealed class SettingsForm : Form
         var c = BridgeConfig.Load();
         c.Mode = ModeValue();
         // A blank server box saves the built-in URL and does not save an empty string.
-        c.ServerUrl = string.IsNullOrWhiteSpace(_txtServer.Text) ? "https://pos-cloud.example" : _txtServer.Text.Trim();
+        c.ServerUrl = string.IsNullOrWhiteSpace(_txtServer.Text) ? "https://retail-cloud.example" : _txtServer.Text.Trim();
         c.StoreApiKey = _txtKey.Text.Trim();
         c.PrinterName = PrinterValue();
         c.CutFull = _chkCut.Checked;
@@ -289,9 +292,9 @@ public sealed class SettingsForm : Form
         // BeginInvoke moves the call to the UI thread. It can throw while the handle is being
         // destroyed, and that is ignored.
         if (InvokeRequired) { try { BeginInvoke(() => AppendLog(line)); } catch { } return; }
-        // Past 20000 characters only the last 10000 are kept. This bounds memory, but it can cut
-        // the oldest kept line mid-way.
-        if (_txtLog.TextLength > 20000) _txtLog.Text = _txtLog.Text[^10000..];
+        // Past 20000 characters only the whole lines of the last 10000 are kept. This bounds
+        // memory.
+        if (_txtLog.TextLength > 20000) { var t = _txtLog.Text; _txtLog.Text = t[(t.IndexOf('\n', t.Length - 10001) + 1)..]; }
         _txtLog.AppendText(line + Environment.NewLine);
     }
 }
