@@ -6,6 +6,7 @@ build: stubs/bin/libwinspool.drv.so
 	dotnet build tests
 
 test: build
+	stubs/printers /tmp/mivilin-printers
 	xvfb-run -a dotnet test tests --no-build
 
 stubs/bin/libwinspool.drv.so: stubs/winspool.c
