@@ -1,0 +1,61 @@
+using System;
+using System.Linq;
+using System.Net.Http;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Xunit;
+
+namespace MiviLin.Tests;
+
+/// <summary>TrayContext as Main creates it; each test leaves it through the tray menu's Exit.</summary>
+public sealed class TrayContextTests : IDisposable
+{
+    readonly Printers _printers = new("Receipt", "Receipt", "Kitchen");
+    TrayContext? _tray;
+
+    public TrayContextTests() => System.IO.File.Delete(BridgeConfig.File_);
+
+    void Click(string item)
+    {
+        var icon = (NotifyIcon)typeof(TrayContext).GetField("_tray", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(_tray);
+        icon.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == item).PerformClick();
+    }
+
+    [Fact]
+    public async Task ConfiguredStartsTheBridgeAndTestPrintUsesTheSavedPrinter()
+    {
+        // This thread is the program's UI thread, so the service's work comes back to it.
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        var port = Printers.FreePort();
+        new BridgeConfig { Mode = "Offline", ListenPort = port, PrinterName = "Kitchen", RunAtStartup = false }.Save();
+
+        _tray = new TrayContext();
+
+        using (var http = new HttpClient())
+        {
+            var ping = http.GetStringAsync($"http://127.0.0.1:{port}/ping");
+            while (!ping.IsCompleted) { Application.DoEvents(); Thread.Sleep(10); }
+            Assert.Contains("\"printer\":\"Kitchen\"", await ping);
+        }
+        Click("Test print");
+        Assert.StartsWith("      RALDEREN RETAIL", Encoding.UTF8.GetString(_printers.Printed("Kitchen")));
+    }
+
+    [Fact]
+    public void WithNoConfigItOpensSettings()
+    {
+        _tray = new TrayContext();
+
+        Assert.Contains(Application.OpenForms.Cast<Form>(), f => f is SettingsForm);
+    }
+
+    public void Dispose()
+    {
+        Click("Exit");
+        foreach (var form in Application.OpenForms.Cast<Form>().ToList()) form.Close();
+        _printers.Dispose();
+    }
+}
