@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
@@ -60,12 +59,7 @@ public sealed class SettingsFormTests : IDisposable
              saved.GetProperty("CutFull").GetBoolean(), saved.GetProperty("ListenPort").GetInt32(), saved.GetProperty("ListenToken").GetString(),
              saved.GetProperty("RunAtStartup").GetBoolean()));
         Assert.Equal("\"" + Process.GetCurrentProcess().MainModule!.FileName + "\"", RunValue());
-        using (var http = new HttpClient())
-        {
-            var ping = http.GetStringAsync($"http://127.0.0.1:{port}/ping");
-            while (!ping.IsCompleted) { Application.DoEvents(); Thread.Sleep(10); }
-            Assert.Contains("\"printer\":\"Kitchen\"", await ping);
-        }
+        Assert.Contains("\"printer\":\"Kitchen\"", await Printers.PingFromUiThread(port));
 
         Find<CheckBox>(1).Checked = false;
         Button("Save && Apply").PerformClick();

@@ -27,7 +27,8 @@ public class TestPrintTests
 
         Assert.True(new BridgeService().TestPrint(" ", cutFull: false).ok);
 
-        Assert.Equal(new byte[] { 0x1D, 0x56, 0x01 }, printers.Printed("Receipt").Skip(printers.Printed("Receipt").Length - 3));
+        var printed = printers.Printed("Receipt");
+        Assert.Equal(new byte[] { 0x1D, 0x56, 0x01 }, printed.Skip(printed.Length - 3));
     }
 
     [Fact]

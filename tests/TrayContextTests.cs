@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Net.Http;
 using System.Reflection;
 using System.Text;
 using System.Threading;
@@ -34,12 +33,7 @@ public sealed class TrayContextTests : IDisposable
 
         _tray = new TrayContext();
 
-        using (var http = new HttpClient())
-        {
-            var ping = http.GetStringAsync($"http://127.0.0.1:{port}/ping");
-            while (!ping.IsCompleted) { Application.DoEvents(); Thread.Sleep(10); }
-            Assert.Contains("\"printer\":\"Kitchen\"", await ping);
-        }
+        Assert.Contains("\"printer\":\"Kitchen\"", await Printers.PingFromUiThread(port));
         Click("Test print");
         Assert.StartsWith("      RALDEREN RETAIL", Encoding.UTF8.GetString(_printers.Printed("Kitchen")));
     }
