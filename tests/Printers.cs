@@ -2,12 +2,8 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading;
-using System.Threading.Tasks;
-using System.Windows.Forms;
 
 namespace MiviLin.Tests;
 
@@ -37,15 +33,6 @@ public sealed class Printers : IDisposable
         var l = new TcpListener(IPAddress.Loopback, 0);
         l.Start();
         try { return ((IPEndPoint)l.LocalEndpoint).Port; } finally { l.Stop(); }
-    }
-
-    /// <summary>GET /ping on the LAN listener that the program's UI thread (this one) started; its message loop is pumped meanwhile.</summary>
-    public static async Task<string> PingFromUiThread(int port)
-    {
-        using var http = new HttpClient();
-        var ping = http.GetStringAsync($"http://127.0.0.1:{port}/ping");
-        while (!ping.IsCompleted) { Application.DoEvents(); Thread.Sleep(10); }
-        return await ping;
     }
 
     public void Dispose() => Directory.Delete(Dir, true);

@@ -3,8 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
-using System.Threading;
-using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
@@ -17,14 +15,13 @@ public sealed class SettingsFormTests : IDisposable
     const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
     readonly Printers _printers = new("Receipt", "Receipt", "Kitchen");
     readonly BridgeService _svc = new();
-    readonly SettingsForm _form;
+    SettingsForm _form = null!;
 
     public SettingsFormTests()
     {
         File.Delete(BridgeConfig.File_);
         Registry.CurrentUser.CreateSubKey(RunKey)!.Dispose(); // Windows always has the Run key
-        _form = new SettingsForm(_svc);
-        _form.Show();
+        UiThread.Run(() => { _form = new SettingsForm(_svc); _form.Show(); });
     }
 
     T Find<T>(int index = 0) where T : Control => _form.Controls.OfType<T>().ElementAt(index);
@@ -37,10 +34,8 @@ public sealed class SettingsFormTests : IDisposable
     }
 
     [Fact]
-    public async Task SaveAndApplySavesEachFieldSetsStartupAndRestartsTheService()
+    public void SaveAndApplySavesEachFieldSetsStartupAndRestartsTheService() => UiThread.Run(() =>
     {
-        // This thread is the window's UI thread, as in the program, so the service's work comes back to it.
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         var port = Printers.FreePort();
         Find<ComboBox>(0).SelectedIndex = 2; // Offline only (LAN)
         Find<TextBox>(0).Text = " ";         // Server URL
@@ -59,27 +54,27 @@ public sealed class SettingsFormTests : IDisposable
              saved.GetProperty("CutFull").GetBoolean(), saved.GetProperty("ListenPort").GetInt32(), saved.GetProperty("ListenToken").GetString(),
              saved.GetProperty("RunAtStartup").GetBoolean()));
         Assert.Equal("\"" + Process.GetCurrentProcess().MainModule!.FileName + "\"", RunValue());
-        Assert.Contains("\"printer\":\"Kitchen\"", await Printers.PingFromUiThread(port));
+        Assert.Contains("\"printer\":\"Kitchen\"", UiThread.Ping(port));
 
         Find<CheckBox>(1).Checked = false;
         Button("Save && Apply").PerformClick();
 
         Assert.Null(RunValue());
-    }
+    });
 
     [Fact]
-    public void LiveLogKeepsOnlyWholeLinesWhenItIsCut()
+    public void LiveLogKeepsOnlyWholeLinesWhenItIsCut() => UiThread.Run(() =>
     {
         for (var i = 0; i < 300; i++) _svc.TestPrint("Gone", true); // each logs a line of the same length
 
         var log = Find<TextBox>(3).Text;
         Assert.InRange(log.Length, 10000, 20000);
         Assert.StartsWith("[", log);
-    }
+    });
 
     public void Dispose()
     {
-        _form.Close();
+        UiThread.Run(_form.Close);
         _svc.Stop();
         _printers.Dispose();
     }

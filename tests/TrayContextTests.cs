@@ -2,8 +2,6 @@ using System;
 using System.Linq;
 using System.Reflection;
 using System.Text;
-using System.Threading;
-using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -13,7 +11,7 @@ namespace MiviLin.Tests;
 public sealed class TrayContextTests : IDisposable
 {
     readonly Printers _printers = new("Receipt", "Receipt", "Kitchen");
-    TrayContext? _tray;
+    TrayContext _tray = null!;
 
     public TrayContextTests() => System.IO.File.Delete(BridgeConfig.File_);
 
@@ -24,32 +22,33 @@ public sealed class TrayContextTests : IDisposable
     }
 
     [Fact]
-    public async Task ConfiguredStartsTheBridgeAndTestPrintUsesTheSavedPrinter()
+    public void ConfiguredStartsTheBridgeAndTestPrintUsesTheSavedPrinter() => UiThread.Run(() =>
     {
-        // This thread is the program's UI thread, so the service's work comes back to it.
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         var port = Printers.FreePort();
         new BridgeConfig { Mode = "Offline", ListenPort = port, PrinterName = "Kitchen", RunAtStartup = false }.Save();
 
         _tray = new TrayContext();
 
-        Assert.Contains("\"printer\":\"Kitchen\"", await Printers.PingFromUiThread(port));
+        Assert.Contains("\"printer\":\"Kitchen\"", UiThread.Ping(port));
         Click("Test print");
         Assert.StartsWith("      RALDEREN RETAIL", Encoding.UTF8.GetString(_printers.Printed("Kitchen")));
-    }
+    });
 
     [Fact]
-    public void WithNoConfigItOpensSettings()
+    public void WithNoConfigItOpensSettings() => UiThread.Run(() =>
     {
         _tray = new TrayContext();
 
         Assert.Contains(Application.OpenForms.Cast<Form>(), f => f is SettingsForm);
-    }
+    });
 
     public void Dispose()
     {
-        Click("Exit");
-        foreach (var form in Application.OpenForms.Cast<Form>().ToList()) form.Close();
+        UiThread.Run(() =>
+        {
+            Click("Exit");
+            foreach (var form in Application.OpenForms.Cast<Form>().ToList()) form.Close();
+        });
         _printers.Dispose();
     }
 }
