@@ -18,7 +18,7 @@ public sealed class BridgeConfig
 
     public int ListenPort { get; set; } = 9110;
     public string ListenHost { get; set; } = "+";      // "+" = all interfaces
-    public string ListenToken { get; set; } = "";      // optional shared secret
+    public string ListenToken { get; set; } = Guid.NewGuid().ToString("N"); // shared secret; random by default, blank = none
     public bool RunAtStartup { get; set; } = true;
 
     public bool DoPoll   => Mode is "Online" or "CloudPoll" or "Both";

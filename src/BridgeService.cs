@@ -201,7 +201,7 @@ public sealed class BridgeService
 
     private static byte[] BuildBytes(string? text, string? escpos, bool cutFull)
     {
-        if (!string.IsNullOrEmpty(escpos)) { try { return Convert.FromBase64String(escpos); } catch { } }
+        if (!string.IsNullOrEmpty(escpos)) { try { return Convert.FromBase64String(escpos); } catch when (!string.IsNullOrEmpty(text)) { } }
         var body = new System.Collections.Generic.List<byte>();
         body.AddRange(Encoding.UTF8.GetBytes(text ?? ""));
         body.AddRange(new byte[] { 0x0A, 0x0A, 0x0A });

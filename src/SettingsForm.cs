@@ -274,7 +274,9 @@ public sealed class SettingsForm : Form
         {
             var psi = new System.Diagnostics.ProcessStartInfo("netsh", args)
             { UseShellExecute = true, Verb = "runas" };
-            System.Diagnostics.Process.Start(psi)?.WaitForExit();
+            var netsh = System.Diagnostics.Process.Start(psi); netsh?.WaitForExit();
+            if (netsh is { ExitCode: not 0 })
+            { MessageBox.Show(this, $"netsh failed (exit code {netsh.ExitCode}); LAN permission was not granted.\nRun this in an admin command prompt:\n\n  netsh " + args, "LAN permission", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
             MessageBox.Show(this, $"LAN permission granted for port {port}.\nClick Save && Apply to (re)start listening.",
                 "Done", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }

@@ -21,8 +21,9 @@ public sealed class LanPrintTests : IDisposable
     {
         var port = Printers.FreePort();
         _url = $"http://127.0.0.1:{port}/";
-        _svc.Start(new BridgeConfig { Mode = "Offline", ListenPort = port, ListenToken = "s3cret" });
-        _http.DefaultRequestHeaders.Add("X-Print-Token", "s3cret");
+        var cfg = new BridgeConfig { Mode = "Offline", ListenPort = port };
+        _svc.Start(cfg);
+        _http.DefaultRequestHeaders.Add("X-Print-Token", cfg.ListenToken);
     }
 
     async Task<HttpStatusCode> Post(string body, string type, string path = "print") =>
