@@ -27,15 +27,15 @@ public sealed class BridgeConfig
     public static string Dir => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
         "Ralderen", "PrintBridge");
-    public static string File_ => Path.Combine(Dir, "config.json");
+    public static string ConfigFile => Path.Combine(Dir, "config.json");
     public static string LogFile => Path.Combine(Dir, "printbridge.log");
 
     public static BridgeConfig Load()
     {
         try
         {
-            if (System.IO.File.Exists(File_))
-                return JsonSerializer.Deserialize<BridgeConfig>(System.IO.File.ReadAllText(File_)) ?? new();
+            if (File.Exists(ConfigFile))
+                return JsonSerializer.Deserialize<BridgeConfig>(File.ReadAllText(ConfigFile)) ?? new();
         }
         catch { }
         return new();
@@ -44,7 +44,7 @@ public sealed class BridgeConfig
     public void Save()
     {
         Directory.CreateDirectory(Dir);
-        System.IO.File.WriteAllText(File_, JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true }));
+        File.WriteAllText(ConfigFile, JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true }));
     }
 
     public bool IsConfigured => (DoListen && !DoPoll) ||

@@ -46,7 +46,7 @@ public class BridgeConfigTests
     public void ConfigThatIsNotJsonLoadsTheDefaults()
     {
         Directory.CreateDirectory(BridgeConfig.Dir);
-        File.WriteAllText(BridgeConfig.File_, "not json {");
+        File.WriteAllText(BridgeConfig.ConfigFile, "not json {");
 
         var c = BridgeConfig.Load();
 

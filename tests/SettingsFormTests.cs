@@ -19,7 +19,7 @@ public sealed class SettingsFormTests : IDisposable
 
     public SettingsFormTests()
     {
-        File.Delete(BridgeConfig.File_);
+        File.Delete(BridgeConfig.ConfigFile);
         Registry.CurrentUser.CreateSubKey(RunKey)!.Dispose(); // Windows always has the Run key
         UiThread.Run(() => { _form = new SettingsForm(_svc); _form.Show(); });
     }
@@ -48,7 +48,7 @@ public sealed class SettingsFormTests : IDisposable
 
         Button("Save && Apply").PerformClick();
 
-        var saved = JsonDocument.Parse(File.ReadAllText(BridgeConfig.File_)).RootElement;
+        var saved = JsonDocument.Parse(File.ReadAllText(BridgeConfig.ConfigFile)).RootElement;
         Assert.Equal(("Offline", "https://retail-cloud.example", "Kitchen", false, port, "tok", true),
             (saved.GetProperty("Mode").GetString(), saved.GetProperty("ServerUrl").GetString(), saved.GetProperty("PrinterName").GetString(),
              saved.GetProperty("CutFull").GetBoolean(), saved.GetProperty("ListenPort").GetInt32(), saved.GetProperty("ListenToken").GetString(),

@@ -13,7 +13,7 @@ public sealed class TrayContextTests : IDisposable
     readonly Printers _printers = new("Receipt", "Receipt", "Kitchen");
     TrayContext _tray = null!;
 
-    public TrayContextTests() => System.IO.File.Delete(BridgeConfig.File_);
+    public TrayContextTests() => System.IO.File.Delete(BridgeConfig.ConfigFile);
 
     void Click(string item)
     {
