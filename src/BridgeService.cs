@@ -167,8 +167,8 @@ public sealed class BridgeService
             using (var sr = new StreamReader(req.InputStream, req.ContentEncoding ?? Encoding.UTF8)) body = sr.ReadToEnd();
 
             string? text = null, escpos = null; int copies = 1; bool drawer = false;
-            var ct = req.ContentType ?? "";
-            if (ct.Contains("json", StringComparison.OrdinalIgnoreCase) || body.TrimStart().StartsWith("{"))
+            var contentType = req.ContentType ?? "";
+            if (contentType.Contains("json", StringComparison.OrdinalIgnoreCase) || body.TrimStart().StartsWith("{"))
             { var j = JsonSerializer.Deserialize<PrintJob>(body, JsonOpts); text = j?.Text; escpos = j?.EscPos; copies = j?.Copies ?? 1; drawer = j?.Drawer ?? false; }
             else text = body;
 
