@@ -68,7 +68,7 @@ public sealed class SettingsForm : Form
     private void Row(Control label, Control input, int inputW = 360, Control? extra = null)
     {
         label.SetBounds(16, _y + 3, 150, 20);
-        input.SetBounds(172, _y, inputW, input is TextBox or ComboBox or NumericUpDown ? 24 : 24);
+        input.SetBounds(172, _y, inputW, 24);
         Controls.Add(label);
         Controls.Add(input);
         if (extra is not null)
