@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Http;
@@ -6,6 +7,8 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Runtime.Versioning;
+using System.Threading;
+using System.Threading.Tasks;
 
 namespace MiviLin;
 
@@ -16,8 +19,8 @@ public sealed class BridgeService
     static readonly JsonSerializerOptions JsonOpts = new() { PropertyNameCaseInsensitive = true, DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull };
     static readonly byte[] DrawerKick = { 0x10, 0x14, 0x01, 0x00, 0x19, 0x19 };
 
-    private System.Threading.CancellationTokenSource? _cts;
-    private System.Threading.Tasks.Task? _run;
+    private CancellationTokenSource? _cts;
+    private Task? _run;
 
     public event Action<string>? Log;
     public string ResolvedPrinter { get; private set; } = "";
@@ -30,13 +33,13 @@ public sealed class BridgeService
         ResolvedPrinter = printer;
         if (string.IsNullOrWhiteSpace(printer)) { Emit("Not started: no printer selected and no Windows default printer."); return; }
 
-        _cts = new System.Threading.CancellationTokenSource();
+        _cts = new CancellationTokenSource();
         var ct = _cts.Token;
-        var tasks = new System.Collections.Generic.List<System.Threading.Tasks.Task>();
+        var tasks = new List<Task>();
         Emit($"Starting — mode={cfg.Mode}, printer={printer}");
         if (cfg.DoPoll)   tasks.Add(RunCloudPoll(printer, cfg, ct));
         if (cfg.DoListen) tasks.Add(RunLanListener(printer, cfg, ct));
-        _run = System.Threading.Tasks.Task.WhenAll(tasks);
+        _run = Task.WhenAll(tasks);
     }
 
     public void Stop() { try { _cts?.Cancel(); } catch { } _cts = null; _run = null; }
@@ -68,7 +71,7 @@ public sealed class BridgeService
 
     // ---------------- CLOUD POLL ----------------
 
-    private async System.Threading.Tasks.Task RunCloudPoll(string printer, BridgeConfig cfg, System.Threading.CancellationToken ct)
+    private async Task RunCloudPoll(string printer, BridgeConfig cfg, CancellationToken ct)
     {
         var agent = string.IsNullOrWhiteSpace(cfg.AgentId) ? Environment.MachineName : cfg.AgentId.Trim();
         Emit($"CloudPoll: {cfg.ServerUrl}  (agent {agent})");
@@ -119,7 +122,7 @@ public sealed class BridgeService
 
     // ---------------- LAN LISTENER ----------------
 
-    private async System.Threading.Tasks.Task RunLanListener(string printer, BridgeConfig cfg, System.Threading.CancellationToken ct)
+    private async Task RunLanListener(string printer, BridgeConfig cfg, CancellationToken ct)
     {
         var port = cfg.ListenPort <= 0 ? 9110 : cfg.ListenPort;
         var host = string.IsNullOrWhiteSpace(cfg.ListenHost) ? "+" : cfg.ListenHost.Trim();
@@ -141,7 +144,7 @@ public sealed class BridgeService
             HttpListenerContext ctx;
             try { ctx = await listener.GetContextAsync(); }
             catch { break; } // listener closed
-            _ = System.Threading.Tasks.Task.Run(() => HandleHttp(ctx, printer, cfg), ct);
+            _ = Task.Run(() => HandleHttp(ctx, printer, cfg), ct);
         }
         try { listener.Close(); } catch { }
         Emit("LanListen stopped.");
@@ -202,20 +205,20 @@ public sealed class BridgeService
     private static byte[] BuildBytes(string? text, string? escpos, bool cutFull)
     {
         if (!string.IsNullOrEmpty(escpos)) { try { return Convert.FromBase64String(escpos); } catch when (!string.IsNullOrEmpty(text)) { } }
-        var body = new System.Collections.Generic.List<byte>();
+        var body = new List<byte>();
         body.AddRange(Encoding.UTF8.GetBytes(text ?? ""));
         body.AddRange(new byte[] { 0x0A, 0x0A, 0x0A });
         body.AddRange(new byte[] { 0x1D, 0x56, cutFull ? (byte)0x00 : (byte)0x01 });
         return body.ToArray();
     }
 
-    private static async System.Threading.Tasks.Task Delay(int seconds, System.Threading.CancellationToken ct)
-    { try { await System.Threading.Tasks.Task.Delay(TimeSpan.FromSeconds(seconds), ct); } catch (OperationCanceledException) { } }
+    private static async Task Delay(int seconds, CancellationToken ct)
+    { try { await Task.Delay(TimeSpan.FromSeconds(seconds), ct); } catch (OperationCanceledException) { } }
 
     private void Emit(string msg)
     {
-        var line = $"[{System.DateTime.Now:HH:mm:ss}] {msg}";
-        try { System.IO.Directory.CreateDirectory(BridgeConfig.Dir); System.IO.File.AppendAllText(BridgeConfig.LogFile, line + System.Environment.NewLine); } catch { }
+        var line = $"[{DateTime.Now:HH:mm:ss}] {msg}";
+        try { Directory.CreateDirectory(BridgeConfig.Dir); File.AppendAllText(BridgeConfig.LogFile, line + Environment.NewLine); } catch { }
         Log?.Invoke(line);
     }
 }
